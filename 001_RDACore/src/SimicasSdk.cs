@@ -17,7 +17,6 @@ using System.Text.Json.Serialization;
 using System.Timers;
 using System.Xml.Linq;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Exceptions;
 using MQTTnet.Protocol;
 using System.Management;
@@ -226,7 +225,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 		{
 			Action<MqttApplicationMessageReceivedEventArgs> handleMsg = (msg) =>
 			{
-				var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.PayloadSegment));
+				var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
 				retMsgDocument.RootElement.TryGetProperty("commandId", out JsonElement commandIdElement);
 				retMsgDocument.RootElement.TryGetProperty("deviceName", out JsonElement deviceNameElement);
 				retMsgDocument.RootElement.TryGetProperty("deviceVersion", out JsonElement deviceVersionElement);
@@ -305,7 +304,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 		{
 			Action<MqttApplicationMessageReceivedEventArgs> handleMsg = (msg) =>
 		   {
-			   var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.PayloadSegment));
+			   var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
 			   var deviceStateModel = JsonSerializer.Deserialize<DeviceVpnStateChangeModel>(retMsgDocument, jsonDeserialOptions);
 
 

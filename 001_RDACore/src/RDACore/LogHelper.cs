@@ -7,9 +7,11 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
     {
         public static void TraceLog(string source)
         {
+            LogFileHelper.Instance.WriteApplicationLog(LogTypeEnum.Info, source);
         }
         public static void TraceLog(params string[] logs)
         {
+            LogFileHelper.Instance.WriteApplicationLog(LogTypeEnum.Info, string.Join(" ", logs));
         }
     }
 }

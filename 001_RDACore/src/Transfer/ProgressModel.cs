@@ -1,4 +1,3 @@
-using RDACore.Transfer;
 using System.Text.Json.Serialization;
 
 namespace Siemens.Welrator.Hmi.RDA.RDACore.Transfer

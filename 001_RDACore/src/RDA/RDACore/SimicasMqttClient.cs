@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
@@ -17,14 +16,12 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Siemens.Welrator.Hmi.RDA.RDACore.exceptions;
-using Siemens.Welrator.Hmi.RDA.RDACore.model;
 
 namespace Siemens.Welrator.Hmi.RDA.RDACore
 {
     internal sealed class SimicasMqttClient
     {
-        private static readonly MqttFactory mqttFactory;
+        private static readonly MqttClientFactory mqttFactory;
 
         private static MqttConnectionInfo mqttInfo;
 
@@ -131,7 +128,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 
         static SimicasMqttClient()
         {
-            mqttFactory = new MqttFactory();
+            mqttFactory = new MqttClientFactory();
             mqttClient = mqttFactory.CreateMqttClient();
             mqttTLSClient = mqttFactory.CreateMqttClient();
             simicasControlMqttMessageHandlers = new Dictionary<string, List<Action<MqttApplicationMessageReceivedEventArgs>>>();
@@ -454,7 +451,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                 IgnoreCertificateChainErrors = false,
                 AllowUntrustedCertificates = false
             };
-            MqttClientOptions options = new MqttClientOptionsBuilder().WithTcpServer(mqttInfo.Host, mqttInfo.Port).WithClientId(clientId).WithCredentials(mqttInfo.UserName, mqttInfo.Password).WithCleanSession(cleanSession: false).WithKeepAlivePeriod(TimeSpan.FromSeconds(60.0)).WithTimeout(TimeSpan.FromSeconds(60.0)).WithProtocolVersion(MqttProtocolVersion.V500).WithTlsOptions(tls)
+            MqttClientOptions options = new MqttClientOptionsBuilder().WithTcpServer(mqttInfo.Host, mqttInfo.Port).WithClientId(clientId).WithCredentials(mqttInfo.UserName, mqttInfo.Password).WithCleanSession(value: false).WithKeepAlivePeriod(TimeSpan.FromSeconds(60.0)).WithTimeout(TimeSpan.FromSeconds(60.0)).WithProtocolVersion(MqttProtocolVersion.V500).WithTlsOptions(tls)
                 .Build();
             try
             {
@@ -684,7 +681,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             string commandType = string.Empty;
             uint commandId = 0u;
             canRecvMsgFromServer = true;
-            string payload = Encoding.UTF8.GetString(arg.ApplicationMessage.PayloadSegment);
+            string payload = Encoding.UTF8.GetString(arg.ApplicationMessage.Payload);
             if (SimicasMQTTExtension.IsNotSyncMsg(arg) && historyPayloadQueue.Contains(payload)|| string.Equals("RDA-TEST-PING",arg.ApplicationMessage.Topic))
             {
                 return Task.CompletedTask;
@@ -905,7 +902,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 if (SimicasMqttClient.DeviceRefreshEvent != null)
                 {
-                    JsonDocument doc = JsonDocument.Parse(Encoding.UTF8.GetString(arg.ApplicationMessage.PayloadSegment));
+                    JsonDocument doc = JsonDocument.Parse(Encoding.UTF8.GetString(arg.ApplicationMessage.Payload));
                     doc.RootElement.TryGetProperty("eventTime", out var eventTimeElem);
                     doc.RootElement.TryGetProperty("deviceCode", out var deviceCodeElem);
                     doc.RootElement.TryGetProperty("vpnInstanceId", out var vpnInstanceIdElem);

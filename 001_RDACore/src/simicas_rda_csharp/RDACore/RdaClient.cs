@@ -1,4 +1,3 @@
-using Siemens.Welrator.Hmi.RDA.RDACore.License;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-using MQTTnet.Client;
+using MQTTnet;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
@@ -13,7 +13,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using S7DosWrapper;
+using Siemens.Welrator.Hmi.Utah.S7DosWrapper;
 using Siemens.Welrator.Hmi.LogonClipboard;
 
 namespace Siemens.Welrator.Hmi.RDA.RDACore;
