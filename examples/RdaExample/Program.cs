@@ -1,6 +1,8 @@
-// RdaExample <host> <port> <user> <password>: runs RdaClient's platform calls in order and prints each Result.
+// RdaExample <host> <port> <user> <password> [<panel ip> <panel user> <panel password>]:
+// runs RdaClient's platform calls in order and prints each Result, then logs in to the panel when one is given.
 using System.Text.Json;
 using Siemens.Welrator.Hmi.RDA.RDACore;
+using Siemens.Welrator.Hmi.RDA.RDACore.Transfer;
 
 void Print<T>(string call, Result<T> result)
 {
@@ -33,3 +35,10 @@ Print("InitVpn", credential);
 Print("StartVPN", await client.StartVPN(credential.Data));
 Print("Disconnect", await client.Disconnect(deviceCode, client.SelectedVpnServer?.InstanceId));
 Print("Logout", await client.Logout());
+
+if (args.Length >= 7)
+{
+    var panelLogin = await TransferClient.Instance.LoginAsync(args[4], CancellationToken.None, args[5], args[6]);
+    var progress = string.IsNullOrEmpty(panelLogin.ResponseMessage) ? null : JsonSerializer.Deserialize<ProgressModel>(panelLogin.ResponseMessage);
+    Console.WriteLine($"Panel LoginAsync: Status={panelLogin.Status} Code={(MessageCodes?)progress?.Code} LockTime={progress?.Value?.LockTime}");
+}

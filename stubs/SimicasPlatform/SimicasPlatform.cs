@@ -48,6 +48,8 @@ namespace Stubs
             return platform;
         }
 
+        public Task WaitForShutdownAsync() => web.WaitForShutdownAsync();
+
         public async ValueTask DisposeAsync()
         {
             await web.StopAsync();
