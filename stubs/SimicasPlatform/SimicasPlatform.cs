@@ -130,6 +130,7 @@ namespace Stubs
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls($"http://127.0.0.1:{httpPort}");
             web = builder.Build();
+            web.MapGet("/", () => "SIMICAS platform stand-in");
             web.MapPost(API + "login", Login);
             web.MapGet(API + "list", () => Reply(data.VpnServers));
             web.MapGet(API + "projects", (HttpRequest r) => Authorized(r, s => Reply(data.Projects)));
