@@ -31,7 +31,14 @@ List<CD7NODESTRUCT> Identify()
 }
 
 Console.WriteLine("Stations:");
-var mac = Identify()[0].MacAddress;
+var stations = Identify();
+if (stations.Count == 0)
+{
+    Console.WriteLine("No station answered.");
+    Console.WriteLine($"s7db_close: {(S7DosError)S7DosFuncs.S7db_close(handle, IntPtr.Zero, IntPtr.Zero)}");
+    return;
+}
+var mac = stations[0].MacAddress;
 
 var name = new byte[S7DosConst.MAX_STRING_LENGTH];
 var rename = new S7IE_REQ_SetNameOfStation { LengthOfMACAddress = S7DosConst.MAC_ADDR_LEN, MACAddress = mac, LengthOfStationName = (byte)Encoding.ASCII.GetBytes("plc-renamed", name), StationName = name };

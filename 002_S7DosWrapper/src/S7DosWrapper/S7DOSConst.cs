@@ -115,6 +115,7 @@ namespace Siemens.Welrator.Hmi.Utah.S7DosWrapper
             public Byte appl_ken_adr;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
             public Byte[] res;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
             public BEREICH_KENN_DAT[] ber_kdat;
         }
         [StructLayout(LayoutKind.Sequential)]

@@ -8,7 +8,7 @@ namespace Siemens.Welrator.Hmi.Utah.S7DosWrapper
         {
             size = size == 0 ? Marshal.SizeOf(req) : size;
             var ptr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(req, ptr, true);
+            Marshal.StructureToPtr(req, ptr, false);
             return ptr;
         }
 
