@@ -200,7 +200,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 		{
 			if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 0))
 			{
-				RegistryKey? lm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN");
+				using RegistryKey? lm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN");
 				if (lm == null)
 				{
 					throw SimicasClientException.SIMICAS_EXCEPTION.OpenVpnNotInstall;
@@ -225,7 +225,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 		{
 			Action<MqttApplicationMessageReceivedEventArgs> handleMsg = (msg) =>
 			{
-				var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
+				using var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
 				retMsgDocument.RootElement.TryGetProperty("commandId", out JsonElement commandIdElement);
 				retMsgDocument.RootElement.TryGetProperty("deviceName", out JsonElement deviceNameElement);
 				retMsgDocument.RootElement.TryGetProperty("deviceVersion", out JsonElement deviceVersionElement);
@@ -277,7 +277,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 					}
 					else
 					{
-						return;
+						continue;
 					}
 				}
 				if (!tryParseResult)
@@ -291,8 +291,8 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 				SimicasMqttClient.MqttSessionContext[commandIdElement.GetUInt32()] = new DeviceRefreshModel(
 					eventTime, deviceCodeElement.GetString(), VpnInstanceIdElement.GetString(), vpnStateElement.GetBoolean(), productKeyElement.GetString(),
 					lanIpElement.GetString(), lanMaskElement.GetString(), lanGatewayElement.GetString(),
-					plc1IpElement.GetString(), "0.0.0.0", "0.0.0.0", plc2IpElement.GetString(), "0.0.0.0", "0.0.0.0",
-					plc3IpElement.GetString(), "0.0.0.0", "0.0.0.0", plc4IpElement.GetString(), "0.0.0.0", "0.0.0.0", sourceUserElement.GetString(),
+					plc1IpElement.ToString(), "0.0.0.0", "0.0.0.0", plc2IpElement.ToString(), "0.0.0.0", "0.0.0.0",
+					plc3IpElement.ToString(), "0.0.0.0", "0.0.0.0", plc4IpElement.ToString(), "0.0.0.0", "0.0.0.0", sourceUserElement.GetString(),
 					deviceNameElement.ToString(), deviceVersionElement.ToString()
 				);
 				SimicasMqttClient.TriggerMap[commandIdElement.GetUInt32()]?.Set();
@@ -304,7 +304,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 		{
 			Action<MqttApplicationMessageReceivedEventArgs> handleMsg = (msg) =>
 		   {
-			   var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
+			   using var retMsgDocument = JsonDocument.Parse(Encoding.UTF8.GetString(msg.ApplicationMessage.Payload));
 			   var deviceStateModel = JsonSerializer.Deserialize<DeviceVpnStateChangeModel>(retMsgDocument, jsonDeserialOptions);
 
 
@@ -500,7 +500,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 				{
 					try
 					{
-						var sessionTrigger = new AutoResetEvent(false);
+						using var sessionTrigger = new AutoResetEvent(false);
 						var tmpMsg = SimicasMqttCommands.VpnStatusCommand;
 						if (!await SimicasMqttClient.SendMqttMsgOneWay(tmpMsg,
 											 SimicasMQTTExtension.GenerateSimicasPublishTopic(deviceCode),
@@ -791,6 +791,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 				await ForceKillProcess();
 				#region residual file clear
 				tapName = string.Empty;
+				managementClient?.Dispose();
 				managementClient = new TcpClient();
 				tapIp = string.Empty;
 				if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 0, 0))
@@ -878,7 +879,14 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 						if (waitTapReadyTrigger != null)
 						{
 							await Task.Delay(10000);
-							waitTapReadyTrigger.Set();
+							try
+							{
+								// Start may have stopped waiting and released it meanwhile
+								waitTapReadyTrigger?.Set();
+							}
+							catch (ObjectDisposedException)
+							{
+							}
 						}
 					}
 					else if (e.Data.Contains("Inactivity timeout (--ping-restart), restarting"))
@@ -1183,7 +1191,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 				}
 			}
 			var readBytes = new byte[stream.Socket.Available];
-			var length = stream.Read(readBytes, 0, stream.Socket.Available);
+			var length = stream.Read(readBytes, 0, readBytes.Length);
 			if (Encoding.ASCII.GetString(readBytes, 0, length).Contains(UNKNOWN_COMMAND))
 			{
 				stream.Write(writeBuffer, 0, writeBuffer.Length);

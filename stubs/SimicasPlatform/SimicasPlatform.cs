@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using MQTTnet;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
@@ -17,6 +18,8 @@ namespace Stubs
     public sealed class SimicasPlatform : IAsyncDisposable
     {
         private const string API = "/open/api/v3/saas/pc/vpn/";
+        // a reply without data leaves "embedded" out
+        private static readonly JsonSerializerOptions REPLY_OPTIONS = new(JsonSerializerOptions.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
         private readonly PlatformData data;
         private readonly int mqttPort;
@@ -244,7 +247,7 @@ namespace Stubs
 
         private static IResult Reply(object embedded, int errorCode = 0, string message = "success", int status = StatusCodes.Status200OK)
         {
-            return Results.Json(new { code = status, errorCode, message, embedded }, statusCode: status);
+            return Results.Json(new { code = status, errorCode, message, embedded }, REPLY_OPTIONS, statusCode: status);
         }
 
         private sealed class Session

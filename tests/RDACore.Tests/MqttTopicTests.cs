@@ -1,4 +1,5 @@
 using System.Text.Json;
+using MQTTnet;
 using Xunit;
 
 namespace Siemens.Welrator.Hmi.RDA.RDACore.Tests
@@ -35,6 +36,20 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.Tests
             Assert.Equal(5, kicked.Length);
             Assert.Equal("alice", kicked[3]);
             Assert.Equal("response", SimicasMQTTExtension.GenerateSimicasResponseUnSubscribeTopic(codes)[0].Split('/').Last());
+
+            Action<MqttApplicationMessageReceivedEventArgs> handler = _ => { };
+            try
+            {
+                SimicasMqttClient.SimicasControlMqttMessageHandlers = new Dictionary<string, List<Action<MqttApplicationMessageReceivedEventArgs>>> { ["9"] = [handler] };
+                SimicasMqttClient.SimicasNoControlMqttMessageHandlers = new Dictionary<string, List<Action<MqttApplicationMessageReceivedEventArgs>>> { ["state"] = [handler] };
+                Assert.Same(handler, Assert.Single(SimicasMqttClient.SimicasControlMqttMessageHandlers["9"]));
+                Assert.Same(handler, Assert.Single(SimicasMqttClient.SimicasNoControlMqttMessageHandlers["state"]));
+            }
+            finally
+            {
+                SimicasMqttClient.SimicasControlMqttMessageHandlers.Remove("9");
+                SimicasMqttClient.SimicasNoControlMqttMessageHandlers.Remove("state");
+            }
         }
     }
 }

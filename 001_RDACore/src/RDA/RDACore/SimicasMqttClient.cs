@@ -214,7 +214,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 foreach (string key in value.Keys)
                 {
-                    if (simicasControlMqttMessageHandlers[key] == null)
+                    if (!simicasControlMqttMessageHandlers.ContainsKey(key) || simicasControlMqttMessageHandlers[key] == null)
                     {
                         simicasControlMqttMessageHandlers[key] = new List<Action<MqttApplicationMessageReceivedEventArgs>>();
                     }
@@ -233,7 +233,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 foreach (string key in value.Keys)
                 {
-                    if (simicasNoControlMqttMessageDispatcher[key] == null)
+                    if (!simicasNoControlMqttMessageDispatcher.ContainsKey(key) || simicasNoControlMqttMessageDispatcher[key] == null)
                     {
                         simicasNoControlMqttMessageDispatcher[key] = new List<Action<MqttApplicationMessageReceivedEventArgs>>();
                     }
@@ -698,7 +698,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
 
             LogFileHelper.Instance.WriteRemoteDebugLog(LogTypeEnum.Info, $"topic:{arg.ApplicationMessage.Topic}");
             LogFileHelper.Instance.WriteRemoteDebugLog(LogTypeEnum.Info, $"recv mqtt msg:{payload}");
-            JsonDocument doc = JsonDocument.Parse(payload);
+            using JsonDocument doc = JsonDocument.Parse(payload);
             JsonElement rootElement = doc.RootElement;
             isControlMsg = rootElement.TryGetProperty("commandId", out var commandIdElem);
             if (isControlMsg && SimicasMQTTExtension.IsInValidControlMsg(arg))
@@ -902,7 +902,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 if (SimicasMqttClient.DeviceRefreshEvent != null)
                 {
-                    JsonDocument doc = JsonDocument.Parse(Encoding.UTF8.GetString(arg.ApplicationMessage.Payload));
+                    using JsonDocument doc = JsonDocument.Parse(Encoding.UTF8.GetString(arg.ApplicationMessage.Payload));
                     doc.RootElement.TryGetProperty("eventTime", out var eventTimeElem);
                     doc.RootElement.TryGetProperty("deviceCode", out var deviceCodeElem);
                     doc.RootElement.TryGetProperty("vpnInstanceId", out var vpnInstanceIdElem);
@@ -940,7 +940,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                         }
                         if (!"plc4".Equals(idElem.GetString()))
                         {
-                            return;
+                            continue;
                         }
                         item.TryGetProperty("ip", out plc4Ip);
                     }
@@ -948,7 +948,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                     bool? netPanelIpValid = null;
                     if (SimicasVPNClientExtension.NeedReAllocateIp(OpenVPNClient.Instance.TapIp, lanIp.GetString(), deviceCodeElem.GetString(), lanMask.GetString()))
                     {
-                        localTapIp = Task.Run<string>(() => OpenVPNClient.Instance.FindAndSetTapIp(lanIp.GetString(), lanMask.GetString(), lanGateway.GetString(), plc1Ip.GetString(), plc2Ip.GetString(), plc3Ip.GetString(), plc4Ip.GetString(), false)).Result;
+                        localTapIp = Task.Run<string>(() => OpenVPNClient.Instance.FindAndSetTapIp(lanIp.GetString(), lanMask.GetString(), lanGateway.GetString(), plc1Ip.ToString(), plc2Ip.ToString(), plc3Ip.ToString(), plc4Ip.ToString(), false)).Result;
                         netPanelIpValid = !Task.Run<bool>(() => SmartLinePanelHttpClientExtension.IsIpConnectionValid(lanIp.GetString())).Result;
                     }
                     else
@@ -958,10 +958,10 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                     DeviceRefreshModel refreshModel = new DeviceRefreshModel(DateTimeOffset.FromUnixTimeMilliseconds(eventTimeElem.GetInt64())
                         .DateTime, deviceCodeElem.GetString(), vpnInstanceIdElem.GetString(), vpnStateElem.GetBoolean(),
                         productKeyElem.GetString(), netPanelIpValid, localTapIp, lanIp.GetString(),
-                        lanMask.GetString(), lanGateway.GetString(), plc1Ip.GetString(), "0.0.0.0",
+                        lanMask.GetString(), lanGateway.GetString(), plc1Ip.ToString(), "0.0.0.0",
                         "0.0.0.0",
-                        plc2Ip.GetString(), "0.0.0.0", "0.0.0.0", plc3Ip.GetString(), "0.0.0.0", "0.0.0.0",
-                        plc4Ip.GetString(), "0.0.0.0", "0.0.0.0", deviceNameElem.ToString(),
+                        plc2Ip.ToString(), "0.0.0.0", "0.0.0.0", plc3Ip.ToString(), "0.0.0.0", "0.0.0.0",
+                        plc4Ip.ToString(), "0.0.0.0", "0.0.0.0", deviceNameElem.ToString(),
                         deviceVersionElem.ToString());
                     doc.Dispose();
                     SimicasMqttClient.DeviceRefreshEvent?.Invoke(refreshModel);

@@ -97,7 +97,8 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.Transfer
                 LoginID = getLoginIdResult.Data!.LoginID
             };
             StringContent jsonContent = new StringContent(JsonSerializer.Serialize(requestModel), Encoding.UTF8, "application/json");
-            using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT)).Token);
+            using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT));
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, timeoutCts.Token);
             using HttpResponseMessage httpResponse = await httpClient?.PostAsync(url, jsonContent,cts.Token)!;
             loginResult.ResponseMessage = await httpResponse.Content.ReadAsStringAsync(cts.Token);
             loginResult.Status = (int)httpResponse.StatusCode;
@@ -109,7 +110,8 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.Transfer
             HttpResult<T?> result = new HttpResult<T?>();
             try
             {
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT)).Token);
+                using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT));
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, timeoutCts.Token);
               
                 using HttpResponseMessage response = await httpClient?.GetAsync(url, cts.Token)!;
                 result.ResponseMessage = await response.Content.ReadAsStringAsync(cts.Token);
@@ -142,7 +144,8 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.Transfer
             StringContent content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
             try
             {
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT)).Token);
+                using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(HTTP_TIMEOUT));
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, timeoutCts.Token);
 
                 using HttpResponseMessage response = await httpClient?.PostAsync(url, content,cts.Token)!;
                 result.ResponseMessage = await response.Content.ReadAsStringAsync();

@@ -33,6 +33,8 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             try
             {
                 using var p = Process.Start(GenPsi(command));
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 p.WaitForExit();
             }
             catch (Exception e)

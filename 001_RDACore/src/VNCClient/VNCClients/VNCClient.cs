@@ -114,7 +114,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.VNCClients
                 await WaitForPipeClientAsync(connectManualResetEvent, ip);
                 StartVNCClient(ip, password, port, option, idStr);
                 
-                connectManualResetEvent.WaitOne(TimeSpan.FromSeconds(TIMEOUT));
+                await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { connectManualResetEvent, cancellationToken.WaitHandle }, TimeSpan.FromSeconds(TIMEOUT)));
                 string identityName = isLocal ? VNCClientTextResource.LOCAL_DEVICE_IDENTITY_NAME : VNCClientTextResource.REMOTE_DEVICE_IDENTITY_NAME;
 
                 if (connectSuccess)

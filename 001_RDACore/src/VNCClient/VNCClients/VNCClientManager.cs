@@ -48,7 +48,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore.VNCClients
                 VNCClient client = new VNCClient(this, identity, isLocal);
                 clients.TryAdd(identity, client);
             }
-            return clients[identity];
+            return clients.GetOrAdd(identity, id => new VNCClient(this, id, isLocal));
         }
 
         public async ValueTask DisposeAsync()

@@ -34,10 +34,10 @@ internal class SimicasHttpClient : BaseHttpClient
         get => httpHost;
         set
         {
+            httpHost = value;
             isServerPublic = string.Equals(httpHost, "https://www.remote-portal.example");
             // create vpn new http client with new host
             CreateHttpClientNoHeader();
-            httpHost = value;
         }
     }
 
@@ -497,7 +497,7 @@ internal class SimicasHttpClient : BaseHttpClient
                 .Append("&size=").Append(size);
             if (!string.IsNullOrEmpty(deviceCodeOrName))
             {
-                sb.Append("&deviceNameOrCode=").Append(deviceCodeOrName);
+                sb.Append("&deviceNameOrCode=").Append(Uri.EscapeDataString(deviceCodeOrName));
             }
             if (!string.IsNullOrEmpty(customerId))
             {
@@ -594,7 +594,7 @@ internal class SimicasHttpClient : BaseHttpClient
                 var stopVpnContent = new StringContent(JsonSerializer.Serialize(new
                 {
                     deviceCode,
-                    instanceId = CurrentVpn.InstanceId
+                    instanceId = CurrentVpn?.InstanceId
                 }), Encoding.UTF8, "application/json");
                 await this.CommonPostWithTokenNoException<SimicasHttpResult<bool>>("/open/api/v3/saas/pc/vpn/disconnect", stopVpnContent);
                 throw SimicasClientException.SIMICAS_EXCEPTION.OpenVpnCertInvalid;
@@ -677,6 +677,7 @@ internal class SimicasHttpClient : BaseHttpClient
         catch (Exception e)
         {
             LogFileHelper.Instance.WriteApplicationLog(LogTypeEnum.Error, LogFileHelper.GetErrorInfo(e));
+            result.Embedded = false;
             result.Message = e.InnerException == null ? e.Message : e.InnerException.Message;
             if (e is SimicasClientException simicasClientException)
             {

@@ -111,7 +111,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await GetAsyncWithRelogin(httpHost + ":" + httpPort + path);
+            using var response = await GetAsyncWithRelogin(httpHost + ":" + httpPort + path);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -136,7 +136,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
+            using var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -159,7 +159,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClient.GetAsync(httpHost + ":" + httpPort + path);
+            using var response = await HttpClient.GetAsync(httpHost + ":" + httpPort + path);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -182,7 +182,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClient.GetAsync(httpHost + ":" + httpPort + path);
+            using var response = await HttpClient.GetAsync(httpHost + ":" + httpPort + path);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -205,7 +205,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
+            using var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -228,7 +228,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClientWithToken.PostAsync(httpHost + ":" + httpPort + path, content);
+            using var response = await HttpClientWithToken.PostAsync(httpHost + ":" + httpPort + path, content);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -251,7 +251,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClient.PostAsync(httpHost + ":" + httpPort + path, content);
+            using var response = await HttpClient.PostAsync(httpHost + ":" + httpPort + path, content);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -274,7 +274,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await PostAsyncWithRelogin(httpHost + ":" + httpPort + path, content);
+            using var response = await PostAsyncWithRelogin(httpHost + ":" + httpPort + path, content);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -299,7 +299,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClientWithToken.PostAsync(httpHost + ":" + httpPort + path, content);
+            using var response = await HttpClientWithToken.PostAsync(httpHost + ":" + httpPort + path, content);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -322,7 +322,7 @@ internal abstract class BaseHttpClient
     {
         try
         {
-            var response = await HttpClient.PostAsync(httpHost + ":" + httpPort + path, content);
+            using var response = await HttpClient.PostAsync(httpHost + ":" + httpPort + path, content);
             JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             R res = JsonSerializer.Deserialize<R>(document, jsonDeserialOptions);
             document.Dispose();
@@ -347,7 +347,7 @@ internal abstract class BaseHttpClient
         var codeMap = SimicasHttpClientExtension.ConvertToMultiIndexValueMap(invalidHttpStatusCodes);
         try
         {
-            var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
+            using var response = await HttpClientWithToken.GetAsync(httpHost + ":" + httpPort + path);
             int code = (int)response.StatusCode;
             if (codeMap.ContainsKey(code))
             {
@@ -414,7 +414,7 @@ internal abstract class BaseHttpClient
                 {
                     Stopwatch stopwatch = new Stopwatch();
                     stopwatch.Start();
-                    var response = await htClient.GetAsync(targetUrl);
+                    using var response = await htClient.GetAsync(targetUrl);
                     stopwatch.Stop();
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
@@ -430,7 +430,7 @@ internal abstract class BaseHttpClient
             }
         }
         double lossRate = (double)(count - queryOkCount) / count;
-        totalLatency /= count;
+        if (queryOkCount > 0) totalLatency /= queryOkCount;
         return Tuple.Create(lossRate, (uint)totalLatency);
     }
 }
