@@ -210,7 +210,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 string message = $"[{source.ErrorCode}]    {ERROR_CODE_MANAGER.GetString(((SimicasErrorCodeEnum)source.ErrorCode).ToString())}";
                 dest.Message = message;
-                if (source.ErrorCode == 80005)
+                if (source.ErrorCode == (int)SimicasErrorCodeEnum.VPN_CERTIFICATE_GENERATION_FAILED)
                 {
                     dest.Message = dest.Message + ERROR_CODE_MANAGER.GetString(SUGGEST_TIP);
                 }
@@ -224,7 +224,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 dest.ErrorCode = ExternalErrorCodeEnum.TokenInvalidOrExpired;
             }
-            else if (source.ErrorCode == 1002)
+            else if (source.ErrorCode == (int)SimicasDetailError.LOGIN_FAIL_PASSWORD_WRONG)
             {
                 dest.ErrorCode = ExternalErrorCodeEnum.AccountLoginByOtherClient;
             }

@@ -128,7 +128,7 @@ internal class SimicasHttpClient : BaseHttpClient
         try
         {
             // try to fetch project for check if token is valid
-            var value = await CheckLogin("/open/api/v3/saas/pc/vpn/projects", new[] { 420, 401 });
+            var value = await CheckLogin("/open/api/v3/saas/pc/vpn/projects", new[] { (int)TokenInvalidReasonEnum.Ondemand, (int)TokenInvalidReasonEnum.Normal });
             if (value[0])
             {
                 OpenVPNClient.Instance.Dispose();
@@ -329,7 +329,7 @@ internal class SimicasHttpClient : BaseHttpClient
 
         if (ReLoginEvent != null)
         {
-            if (response.StatusCode == HttpStatusCode.Unauthorized || (int)response.StatusCode == 420)
+            if (response.StatusCode == HttpStatusCode.Unauthorized || (int)response.StatusCode == (int)TokenInvalidReasonEnum.Ondemand)
             {
                 isTokenTimeout = response.StatusCode == HttpStatusCode.Unauthorized;
                 var needLogin = ReLoginEvent((TokenInvalidReasonEnum)response.StatusCode);
@@ -352,7 +352,7 @@ internal class SimicasHttpClient : BaseHttpClient
 
         if (ReLoginEvent != null)
         {
-            if (response.StatusCode == HttpStatusCode.Unauthorized || (int)response.StatusCode == 420)
+            if (response.StatusCode == HttpStatusCode.Unauthorized || (int)response.StatusCode == (int)TokenInvalidReasonEnum.Ondemand)
             {
                 isTokenTimeout = response.StatusCode == HttpStatusCode.Unauthorized;
                 var needLogin = ReLoginEvent((TokenInvalidReasonEnum)response.StatusCode);
@@ -466,7 +466,7 @@ internal class SimicasHttpClient : BaseHttpClient
             if (e is SimicasClientException simicasClientException)
             {
                 result.ErrorCode = simicasClientException.ErrorCode;
-                if (simicasClientException.ErrorCode == 22503)
+                if (simicasClientException.ErrorCode == (int)SimicasErrorCodeEnum.USER_LOGGED_IN_ALREADY)
                 {
                     result.ErrorCode = (int)SimicasDetailError.LOGIN_FAIL_PASSWORD_WRONG;
                 }
