@@ -727,7 +727,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                     return Task.CompletedTask;
                 }
                 commandType = idCommandMap[commandId];
-                if (!((IEnumerable<uint>)historyCommandIdQueue).Contains(commandId)) 
+                if (!historyCommandIdQueue.Contains(commandId)) 
                 {
                     if (historyCommandIdQueue.Count < 4096)
                     {
@@ -758,12 +758,12 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                     {
                         syncEventTimeLast = eventTime;
                     }
-                    List<Action<MqttApplicationMessageReceivedEventArgs>> handlers3 = simicasNoControlMqttMessageDispatcher[SimicasMQTTExtension.TopicLastPart(arg)];
-                    if (handlers3 == null || handlers3.Count == 0)
+                    List<Action<MqttApplicationMessageReceivedEventArgs>> noControlHandlers = simicasNoControlMqttMessageDispatcher[SimicasMQTTExtension.TopicLastPart(arg)];
+                    if (noControlHandlers == null || noControlHandlers.Count == 0)
                     {
                         return Task.CompletedTask;
                     }
-                    foreach (Action<MqttApplicationMessageReceivedEventArgs> t in handlers3)
+                    foreach (Action<MqttApplicationMessageReceivedEventArgs> t in noControlHandlers)
                     {
                         try
                         {
@@ -861,18 +861,18 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
             {
                 commandEventTimeLast = eventTime;
             }
-            List<Action<MqttApplicationMessageReceivedEventArgs>> handlers2 = simicasControlMqttMessageHandlers[commandType];
-            if (handlers2 == null || handlers2.Count == 0)
+            List<Action<MqttApplicationMessageReceivedEventArgs>> controlHandlers = simicasControlMqttMessageHandlers[commandType];
+            if (controlHandlers == null || controlHandlers.Count == 0)
             {
                 return Task.CompletedTask;
             }
-            for (int j = 0; j < handlers2.Count; j++)
+            for (int j = 0; j < controlHandlers.Count; j++)
             {
                 try
                 {
-                    if (handlers2[j] != null)
+                    if (controlHandlers[j] != null)
                     {
-                        handlers2[j](arg);
+                        controlHandlers[j](arg);
                     }
                 }
                 catch (Exception mqttMsgProcessFail)
@@ -919,8 +919,7 @@ namespace Siemens.Welrator.Hmi.RDA.RDACore
                     JsonElement plc3Ip = default(JsonElement);
                     JsonElement plc4Ip = default(JsonElement);
                     doc.RootElement.TryGetProperty("equipments", out var equipmentsElem);
-                    JsonElement equipments = equipmentsElem;
-                    foreach (JsonElement item in equipments.EnumerateArray())
+                    foreach (JsonElement item in equipmentsElem.EnumerateArray())
                     {
                         item.TryGetProperty("id", out var idElem);
                         if ("plc1".Equals(idElem.GetString()))
